@@ -6,7 +6,6 @@ using System.Runtime.InteropServices;
 
 using Windows.Win32;
 using Windows.Win32.System.Diagnostics.Etw;
-using Windows.Win32.System.Performance;
 using Windows.Win32.Foundation;
 
 namespace Microsoft.Telemetry;

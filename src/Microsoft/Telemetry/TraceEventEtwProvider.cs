@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.CompilerServices;
+using System.Text;
 using Windows.Win32;
 using Windows.Win32.System.Diagnostics.Etw;
 
@@ -29,6 +30,26 @@ namespace Microsoft.Telemetry
                 // construction.
                 PInvoke.EventSetInformation(new REGHANDLE((long)EventProvider.RegistrationHandle), EVENT_INFO_CLASS.EventProviderSetTraits, pTraits, (uint)Traits.Length);
             }
+        }
+
+        /// <summary>
+        /// Builds the provider traits blob: a UINT16 total size, the name in UTF-8 ending in a zero
+        /// byte, then the provider group trait (UINT16 trait size, UINT8 type 1 and the group id).
+        /// </summary>
+        private static byte[] SetupTraitsBuffer(string name, in Guid groupId)
+        {
+            const ushort groupTraitSize = sizeof(ushort) + sizeof(byte) + 16;
+            var nameLength = Encoding.UTF8.GetByteCount(name);
+            var traits = new byte[sizeof(ushort) + nameLength + 1 + groupTraitSize];
+            var traitOffset = sizeof(ushort) + nameLength + 1;
+
+            Unsafe.WriteUnaligned(ref traits[0], (ushort)traits.Length);
+            Encoding.UTF8.GetBytes(name, 0, name.Length, traits, sizeof(ushort));
+            Unsafe.WriteUnaligned(ref traits[traitOffset], groupTraitSize);
+            traits[traitOffset + sizeof(ushort)] = 1;
+            groupId.ToByteArray().CopyTo(traits, traitOffset + sizeof(ushort) + sizeof(byte));
+
+            return traits;
         }
 
         public bool IsEnabled

@@ -52,6 +52,18 @@ namespace Windows.Win32
         [DefaultDllImportSearchPaths(DllImportSearchPath.System32)]
         internal static unsafe extern uint EventWriteTransfer(REGHANDLE RegHandle, EVENT_DESCRIPTOR* EventDescriptor, [Optional] Guid* ActivityId, [Optional] Guid* RelatedActivityId, uint UserDataCount, [Optional] EVENT_DATA_DESCRIPTOR* UserData);
 
+        /// <summary>Overload of <see cref="PInvoke.EventWriteTransfer"/> that pins its arguments; a null activity id is passed as a null pointer.</summary>
+        internal static unsafe uint EventWriteTransfer(REGHANDLE RegHandle, in EVENT_DESCRIPTOR EventDescriptor, Guid? ActivityId, Guid? RelatedActivityId, Span<EVENT_DATA_DESCRIPTOR> UserData)
+        {
+            Guid activityIdLocal = ActivityId.GetValueOrDefault();
+            Guid relatedActivityIdLocal = RelatedActivityId.GetValueOrDefault();
+            fixed (EVENT_DESCRIPTOR* pEventDescriptor = &EventDescriptor)
+            fixed (EVENT_DATA_DESCRIPTOR* pUserData = UserData)
+            {
+                return EventWriteTransfer(RegHandle, pEventDescriptor, ActivityId.HasValue ? &activityIdLocal : null, RelatedActivityId.HasValue ? &relatedActivityIdLocal : null, (uint)UserData.Length, pUserData);
+            }
+        }
+
         /// <inheritdoc href="https://learn.microsoft.com/windows-hardware/drivers/devtest/event-data-desc"/>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public static unsafe void EventDataDescCreate(out EVENT_DATA_DESCRIPTOR EventDataDescriptor, void* DataPtr, uint DataSize)

@@ -37,6 +37,52 @@ namespace Windows.Win32.System.Diagnostics.Etw
         OPCODE_RECEIVE = 240,
     }
 
+    internal enum ENABLECALLBACK_ENABLED_STATE : uint
+    {
+        EVENT_CONTROL_CODE_DISABLE_PROVIDER = 0,
+        EVENT_CONTROL_CODE_ENABLE_PROVIDER = 1,
+    }
+
+    internal enum EVENT_INFO_CLASS
+    {
+        EventProviderSetTraits = 2,
+    }
+
+    /// <summary>Win32 EVENT_DESCRIPTOR, 16 bytes.</summary>
+    internal struct EVENT_DESCRIPTOR
+    {
+        internal ushort Id;
+        internal byte Version;
+        internal byte Channel;
+        internal byte Level;
+        internal byte Opcode;
+        internal ushort Task;
+        internal ulong Keyword;
+    }
+
+    /// <summary>Win32 EVENT_DATA_DESCRIPTOR, 16 bytes.</summary>
+    internal struct EVENT_DATA_DESCRIPTOR
+    {
+        internal ulong Ptr;
+        internal uint Size;
+        internal _Anonymous_e__Union Anonymous;
+
+        [StructLayout(LayoutKind.Explicit)]
+        internal struct _Anonymous_e__Union
+        {
+            [FieldOffset(0)]
+            internal uint Reserved;
+        }
+    }
+
+    /// <summary>Win32 EVENT_FILTER_DESCRIPTOR.</summary>
+    internal struct EVENT_FILTER_DESCRIPTOR
+    {
+        internal ulong Ptr;
+        internal uint Size;
+        internal uint Type;
+    }
+
     [SuppressMessage("Interoperability", "CA1401:P/Invokes should not be visible")]
     [SuppressMessage("Interoperability", "CA1414:Mark Boolean P/Invoke arguments with MarshalAs")]
     [UnmanagedFunctionPointer(CallingConvention.Winapi)]
