@@ -81,6 +81,10 @@ public ref struct ExtensionDataBuilder
         // array from the set of tracked handles used for length purposes.
         dataBuilder.AppendPinnableObject(dataBuilder.handleBuffer);
 
+        // The first data buffer is pinned like the ones rented later, so the addresses handed out
+        // for its values stay fixed until Dispose.
+        dataBuilder.AppendPinnableObject(dataBuilder.dataBuffer);
+
         return dataBuilder;
     }
 
@@ -209,9 +213,9 @@ public ref struct ExtensionDataBuilder
     /// <param name="address">The resulting mapped address for the input value.</param>
     public unsafe void AppendPooledByteArray(byte[] value, out byte* address)
     {
-        // The array is pinned but never put on a tracked list, so it is not returned to the pool
-        // by Dispose.
         AppendPinnableObject(value);
+
+        this.pooledDataBufferNode = new PooledDataBufferNode { DataBuffer = value, NextNode = this.pooledDataBufferNode };
 
         address = (byte*)Unsafe.AsPointer(ref MemoryMarshal.GetReference(value.AsSpan()));
     }
