@@ -39,9 +39,8 @@ namespace Microsoft.Telemetry
         private static byte[] SetupTraitsBuffer(string name, in Guid groupId)
         {
             const ushort groupTraitSize = sizeof(ushort) + sizeof(byte) + 16;
-            var nameLength = Encoding.UTF8.GetByteCount(name);
-            var traits = new byte[sizeof(ushort) + nameLength + 1 + groupTraitSize];
-            var traitOffset = sizeof(ushort) + nameLength + 1;
+            var traitOffset = sizeof(ushort) + Encoding.UTF8.GetByteCount(name) + 1;
+            var traits = new byte[traitOffset + groupTraitSize];
 
             Unsafe.WriteUnaligned(ref traits[0], (ushort)traits.Length);
             Encoding.UTF8.GetBytes(name, 0, name.Length, traits, sizeof(ushort));
