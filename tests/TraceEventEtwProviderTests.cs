@@ -62,6 +62,7 @@ public class TraceEventEtwProviderTests
     {
         var id = Guid.NewGuid();
         using var provider = new TraceEventEtwProvider(id, "R", Guid.Empty);
+        Assert.False(IsEnabledFor(provider, EventLevel.Critical, 0));
 
         Etw.EnableProvider(id, 1, 3, 0, 0);
         Assert.True(IsEnabledFor(provider, EventLevel.Warning, 0));
@@ -85,6 +86,9 @@ public class TraceEventEtwProviderTests
         Assert.True(provider.IsEnabled);
         Assert.Equal(EventLevel.Informational, provider.Level);
         Assert.True(IsEnabledFor(provider, EventLevel.Informational, 0x2));
+
+        Etw.EnableProvider(id, 0, 0, 0, 0);
+        Assert.False(IsEnabledFor(provider, EventLevel.Critical, 0));
     }
 
     private static bool IsEnabledFor(TraceEventEtwProvider provider, EventLevel level, long keywords)

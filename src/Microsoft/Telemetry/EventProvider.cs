@@ -6,6 +6,7 @@ using System.Runtime.InteropServices;
 using System.Threading;
 
 using Windows.Win32;
+using Windows.Win32.Foundation;
 using Windows.Win32.System.Diagnostics.Etw;
 
 namespace Microsoft.Telemetry;
@@ -70,11 +71,13 @@ internal sealed class EventProvider : IDisposable
     {
         this.id = id;
         // A weak handle lets the native callback find this provider without keeping it alive; it
-        // is freed only in TryUnregister.
+        // is freed in TryUnregister, or here if registration fails.
         this.handle = GCHandle.Alloc(this, GCHandleType.Weak);
-        // The status code is ignored; if registration fails, the handle stays 0 and IsEnabled
-        // stays false.
-        PInvoke.EventRegister(id, (void*)Marshal.GetFunctionPointerForDelegate(EnableCallbackWrapper), (void*)GCHandle.ToIntPtr(this.handle), out this.registrationHandle);
+        // If registration fails, the registration handle stays 0 and IsEnabled stays false.
+        if (PInvoke.EventRegister(id, (void*)Marshal.GetFunctionPointerForDelegate(EnableCallbackWrapper), (void*)GCHandle.ToIntPtr(this.handle), out this.registrationHandle) != W32Error.ERROR_SUCCESS)
+        {
+            this.handle.Free();
+        }
     }
 
     /// <summary>
@@ -138,11 +141,13 @@ internal sealed class EventProvider : IDisposable
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public bool IsEventEnabled(in EVENT_DESCRIPTOR eventDescriptor)
     {
-        // A level of 0 means any level is accepted, so every event level passes.
+        // A provider that no session enables takes no event. Once enabled, a level of 0 means any
+        // level is accepted, so every event level passes.
         var currentEventLevel = (WINEVENT_LEVEL)(byte)Volatile.Read(ref this.eventLevel);
 
-        if (eventDescriptor.Level <= (byte)currentEventLevel ||
-           (byte)currentEventLevel == 0)
+        if (this.IsEnabled &&
+           (eventDescriptor.Level <= (byte)currentEventLevel ||
+           (byte)currentEventLevel == 0))
         {
             var currentMatchAnyKeyword = Volatile.Read(ref this.matchAnyKeyword);
             var currentMatchAllKeyword = Volatile.Read(ref this.matchAllKeyword);
