@@ -86,7 +86,7 @@ internal sealed class EventProvider : IDisposable
     ~EventProvider() => TryUnregister();
 
     /// <summary>
-    /// Gets the registration handle for the current provider (0 if not enabled).
+    /// Gets the registration handle for the current provider (0 if not registered, or once unregistered).
     /// </summary>
     public ulong RegistrationHandle
     {
