@@ -1,4 +1,4 @@
-namespace System.Runtime.InteropServices2
+namespace System.Runtime.InteropServices
 {
     /// <summary>
     /// Conditional means uses of this attribute leave no trace in metadata unless that symbol is
