@@ -143,11 +143,11 @@ internal sealed class EventProvider : IDisposable
     {
         // A provider that no session enables takes no event. Once enabled, a level of 0 means any
         // level is accepted, so every event level passes.
-        var currentEventLevel = (WINEVENT_LEVEL)(byte)Volatile.Read(ref this.eventLevel);
+        var currentEventLevel = (byte)Volatile.Read(ref this.eventLevel);
 
         if (this.IsEnabled &&
-           (eventDescriptor.Level <= (byte)currentEventLevel ||
-           (byte)currentEventLevel == 0))
+           (eventDescriptor.Level <= currentEventLevel ||
+           currentEventLevel == 0))
         {
             var currentMatchAnyKeyword = Volatile.Read(ref this.matchAnyKeyword);
             var currentMatchAllKeyword = Volatile.Read(ref this.matchAllKeyword);

@@ -97,7 +97,7 @@ public sealed class ManifestEtwProvider : IDisposable
 
         // The task value doubles as the event id in this overload. For example, task 12 produces
         // event id 12 and task 12.
-        CreateEventDescriptor((ushort)task, channel, (WINEVENT_LEVEL)(byte)level, (WINEVENT_OPCODE)(byte)opcode, task, keyword, out var eventDescriptor);
+        CreateEventDescriptor((ushort)task, channel, (WINEVENT_LEVEL)level, (WINEVENT_OPCODE)opcode, task, keyword, out var eventDescriptor);
 
         // Checking the full descriptor (level, keyword and channel) before building any payload
         // keeps disabled events down to this one test and no native write.
@@ -123,7 +123,7 @@ public sealed class ManifestEtwProvider : IDisposable
 
         // Activity IDs pass through unchanged. When they are null, the native call applies its own
         // defaults.
-        return (uint)EventWriteTransfer(eventDescriptor, activityId, parentActivityId, eventData);
+        return EventWriteTransfer(eventDescriptor, activityId, parentActivityId, eventData);
     }
 
     /// <summary>
@@ -168,7 +168,7 @@ public sealed class ManifestEtwProvider : IDisposable
             return W32Error.ERROR_SUCCESS;
         }
 
-        CreateEventDescriptor((ushort)task, channel, (WINEVENT_LEVEL)(byte)level, (WINEVENT_OPCODE)(byte)opcode, task, keyword, out var eventDescriptor);
+        CreateEventDescriptor((ushort)task, channel, (WINEVENT_LEVEL)level, (WINEVENT_OPCODE)opcode, task, keyword, out var eventDescriptor);
 
         if (!this.provider.IsEventEnabled(eventDescriptor))
         {
@@ -188,7 +188,7 @@ public sealed class ManifestEtwProvider : IDisposable
         // field order must match the event manifest, not the parameter order.
         PInvoke.EventDataDescCreate(out eventData[5], &arg0, sizeof(int));
 
-        return (uint)EventWriteTransfer(eventDescriptor, activityId, parentActivityId, eventData);
+        return EventWriteTransfer(eventDescriptor, activityId, parentActivityId, eventData);
     }
 
     /// <summary>
@@ -235,7 +235,7 @@ public sealed class ManifestEtwProvider : IDisposable
             return W32Error.ERROR_SUCCESS;
         }
 
-        CreateEventDescriptor((ushort)task, channel, (WINEVENT_LEVEL)(byte)level, (WINEVENT_OPCODE)(byte)opcode, task, keyword, out var eventDescriptor);
+        CreateEventDescriptor((ushort)task, channel, (WINEVENT_LEVEL)level, (WINEVENT_OPCODE)opcode, task, keyword, out var eventDescriptor);
 
         if (!this.provider.IsEventEnabled(eventDescriptor))
         {
@@ -253,7 +253,7 @@ public sealed class ManifestEtwProvider : IDisposable
         // order the manifest defines for this event.
         PInvoke.EventDataDescCreate(out eventData[5], arg0, arg0Length * sizeof(ushort));
 
-        return (uint)EventWriteTransfer(eventDescriptor, activityId, parentActivityId, eventData);
+        return EventWriteTransfer(eventDescriptor, activityId, parentActivityId, eventData);
     }
 
     /// <summary>
@@ -302,7 +302,7 @@ public sealed class ManifestEtwProvider : IDisposable
 
         // Unlike the other overloads, this one takes an explicit event id, so the id and the task
         // can differ.
-        CreateEventDescriptor(id, channel, (WINEVENT_LEVEL)(byte)level, (WINEVENT_OPCODE)(byte)opcode, task, keyword, out var eventDescriptor);
+        CreateEventDescriptor(id, channel, (WINEVENT_LEVEL)level, (WINEVENT_OPCODE)opcode, task, keyword, out var eventDescriptor);
 
         if (!this.provider.IsEventEnabled(eventDescriptor))
         {
@@ -320,7 +320,7 @@ public sealed class ManifestEtwProvider : IDisposable
         PInvoke.EventDataDescCreate(out eventData[4], arg3, arg3Length);
         PInvoke.EventDataDescCreate(out eventData[5], &arg4, sizeof(uint));
 
-        return (uint)EventWriteTransfer(eventDescriptor, activityId, parentActivityId, eventData);
+        return EventWriteTransfer(eventDescriptor, activityId, parentActivityId, eventData);
     }
 
     /// <summary>

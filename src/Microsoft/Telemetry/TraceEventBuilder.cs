@@ -181,7 +181,7 @@ namespace Microsoft.Telemetry
                 ref var spaceForEventTagStart = ref Unsafe.Add(ref spaceForEventTag, eventTagStart);
                 // Each of the four bytes carries 7 tag bits, highest group first. Bit 7 is set in
                 // the first three bytes so a reader keeps going, and is clear in the last byte.
-                var fourByteTag = (uint)(
+                var fourByteTag = (
                     0x00808080u
                     | (eventTag & 0x0FE00000u) >> 21 
                     | (eventTag & 0x001FC000u) >> 6
@@ -510,7 +510,7 @@ namespace Microsoft.Telemetry
             // The size is stored as a ushort, so metadata beyond 65535 bytes would wrap around.
             Unsafe.WriteUnaligned(ref spaceForMetadataSize, (ushort)metadataOffset);
 
-            return (ReadOnlySpan<byte>)metadataSpan.Slice(0, metadataOffset);
+            return metadataSpan.Slice(0, metadataOffset);
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
