@@ -238,7 +238,7 @@ public ref struct ExtensionDataBuilder
         {
             // The full buffer is saved on the list before being replaced, so Dispose can still
             // return it while its pinned values stay readable.
-            var handle = new DataBufferNode { DataBuffer = this.dataBuffer!, NextNode = this.dataBufferNode };
+            var oldBufferNode = new DataBufferNode { DataBuffer = this.dataBuffer!, NextNode = this.dataBufferNode };
             var newBuffer = ArrayPool<byte>.Shared.Rent(1024);
 
             // Ensure new array is protected
@@ -248,7 +248,7 @@ public ref struct ExtensionDataBuilder
             this.dataSpan = this.dataBuffer = newBuffer;
             // The rest of the old buffer is left empty; a value never spans two buffers.
             this.dataOffset = 0;
-            this.dataBufferNode = handle;
+            this.dataBufferNode = oldBufferNode;
         }
 
         // The data buffer was pinned when it was added, so this address stays fixed until Dispose.

@@ -61,7 +61,7 @@ public ref struct PackedStructArrayBuilder
 
         if (this.offset + requiredSize > this.span.Length)
         {
-            this.GrowMetadataBuffer(requiredSize);
+            this.GrowBuffer(requiredSize);
         }
 
         // References are taken only after any grow, so they point into the current buffer.
@@ -179,7 +179,7 @@ public ref struct PackedStructArrayBuilder
 
         if (this.offset + requiredSize > this.span.Length)
         {
-            this.GrowMetadataBuffer(requiredSize);
+            this.GrowBuffer(requiredSize);
         }
 
         Unsafe.WriteUnaligned(ref Unsafe.Add(ref MemoryMarshal.GetReference(this.span), this.offset), value);
@@ -237,7 +237,7 @@ public ref struct PackedStructArrayBuilder
     /// Kept out of line so the frequent append path stays small when inlined.
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void GrowMetadataBuffer(int requestedSize)
+    private void GrowBuffer(int requestedSize)
         => TraceEventBuilder.GrowBuffer(requestedSize, this.offset, ref this.buffer, out this.span);
 
     /// <summary>
