@@ -117,7 +117,7 @@ internal sealed class EventProvider : IDisposable
     }
 
     /// <summary>
-    /// Gets teh current provider ID.
+    /// Gets the current provider ID.
     /// </summary>
     public Guid ID
     {
@@ -226,7 +226,7 @@ internal sealed class EventProvider : IDisposable
     /// Logs an ETW return status with an error maybe.
     /// </summary>
     /// <param name="returnCode">The ETW return status.</param>
-    /// <param name="lineNumber">The invokeing source line number.</param>
+    /// <param name="lineNumber">The invoking source line number.</param>
     /// <param name="filePath">The invoking source file path.</param>
     /// <param name="memberName">The invoking method name.</param>
     [Conditional("DEBUG")]
